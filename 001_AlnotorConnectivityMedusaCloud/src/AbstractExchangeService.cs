@@ -117,6 +117,9 @@ namespace Alnotor.Connectivity.MedusaCloud
         /// <summary>Отправка настроек в опрашивающие подключения</summary>
         public abstract void SendEnvironment();
 
+        /// <summary>Отправка таблиц в опрашивающие подключения</summary>
+        public abstract void SendTables();
+
         /// <summary>
         /// The base property only stores the value, and derived services may override it.
         /// </summary>

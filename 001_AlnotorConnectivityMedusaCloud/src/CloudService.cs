@@ -80,7 +80,7 @@ namespace Alnotor.Connectivity.MedusaCloud
 
         public void SetRegisterData(string dataId, string regData)
         {
-            var data = new Model.BarcodeData();
+            var data = new BarcodeData();
             data.Data = regData;
             using (var ms = new MemoryStream(Serialize(data)))
             {

@@ -142,5 +142,33 @@ namespace Alnotor.Connectivity.MedusaCloud
         public override void SendEnvironment()
         {
         }
+
+        public override string CheckConnection(string url)
+        {
+            return "";
+        }
+
+        public override string DeviceList(string url, string ses1)
+        {
+            return "";
+        }
+
+        public override bool RegDevice(string url, string dev1, string ses2)
+        {
+            return true;
+        }
+
+        public override bool UnRegDevice(string url, string dev2)
+        {
+            return true;
+        }
+
+        public override void SendProducts(ActionSession session, string deviceId)
+        {
+        }
+
+        public override void SendTables()
+        {
+        }
     }
 }

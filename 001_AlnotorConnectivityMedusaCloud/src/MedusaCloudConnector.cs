@@ -16,14 +16,21 @@ namespace Alnotor.Connectivity.MedusaCloud
     /// Runs the server operations named in the handler properties. Their sessions, documents or
     /// products are then forwarded through the exchange service.
     /// </summary>
-    public class MedusaCloudConnector : IConnector
+    public partial class MedusaCloudConnector : IConnector
     {
+        /// <summary>
+        /// The EventHandlerProperty attribute links each of these string properties to one platform
+        /// EventType; the Category groups all three under the same heading in the editor.
+        /// </summary>
+        [DisplayName("Документ добавлен"), Category("Обработчики событий")]
         [EventHandlerProperty(EventType.DocumentCreated, true)]
         public string DocumentAddedHandler { get; set; }
 
+        [DisplayName("Найден новый внешний документ"), Category("Обработчики событий")]
         [EventHandlerProperty(EventType.NewExternalDocumentList, true)]
         public string NewExternalDocumentListHandler { get; set; }
 
+        [DisplayName("Выгружена номенклатура"), Category("Обработчики событий")]
         [EventHandlerProperty(EventType.ProductsUploaded, true)]
         public string ProductsUploadedHandler { get; set; }
 
@@ -136,7 +143,12 @@ namespace Alnotor.Connectivity.MedusaCloud
 
             Initialized = false;
         }
-    
+
+        /// <summary>
+        /// DisplayName and Category set the label and the group this setting gets in the property
+        /// editor; the four exchange settings share one group.
+        /// </summary>
+        [DisplayName("Адрес сервера"), Category("Параметры обмена")]
         public string ConnectionUrl
         {
             get { return _exchService.ConnectionUrl; }

@@ -73,7 +73,7 @@ namespace Alnotor.MedusaDB
                                 sb.AppendLine(lineVal);
                             }
                         }
-                        propValue = sb.ToString().Trim();
+                        propValue = sb.ToString().Replace(Environment.NewLine, "\r\n").Trim();
                     }
                     // A repeated property name keeps its last value.
                     result[propName] = propValue;

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Alnotor.MedusaDB;
+using Xunit;
+
+namespace MedusaCloud.Tests
+{
+    public class MedusaDBTests
+    {
+        public static readonly string ConfigStruct = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/AppData/RVKM/Configuration/config.dbstruct"));
+
+        [Fact]
+        public void CrlfStructureParsesIntoTablesAndFields()
+        {
+            var db = new DB();
+            db.ParseFile(ConfigStruct);
+
+            Assert.Equal(new[] { "Goods", "DocHead", "DocLine" }, db.Tables.Select(t => t.TableName));
+            Assert.Equal(new[] { false, true, false }, db.Tables.Select(t => t.IsDocHead));
+            Assert.Equal(new[] { false, false, true }, db.Tables.Select(t => t.IsDocLine));
+            var line = db.Tables[2].Fields;
+            Assert.Equal(new[] { "DocId", "Code", "Qty", "Price" }, line.Select(f => f.FieldName));
+            Assert.Equal(new[] { MedusaDBInterop.DB_FIELDTYPE_STRING, MedusaDBInterop.DB_FIELDTYPE_STRING, MedusaDBInterop.DB_FIELDTYPE_INT, MedusaDBInterop.DB_FIELDTYPE_FLOAT }, line.Select(f => f.FieldType));
+            Assert.Equal(new[] { 36, 20, 4, 8 }, line.Select(f => f.FieldLen));
+            Assert.Equal(MedusaDBInterop.DB_FIELDTYPE_UINT, db.Tables[1].Fields[2].FieldType);
+        }
+
+        [Fact]
+        public void LoadDataFileReadsRecordsAndSkipsDeletedOnes()
+        {
+            var db = new DB();
+            db.ParseFile(ConfigStruct);
+            var file = Path.GetTempFileName();
+            using (var fs = File.Create(file))
+            {
+                foreach (var (flag, code, qty, price) in new[] { (0, "A1", 3, 1.5), (1, "GONE", 9, 9.0), (0, "Б2", 70000, -2.25) })
+                {
+                    fs.WriteByte((byte)flag);
+                    Write(fs, Pad("doc", 36));
+                    Write(fs, Pad(code, 20));
+                    Write(fs, BitConverter.GetBytes(qty));
+                    Write(fs, BitConverter.GetBytes(price));
+                }
+            }
+
+            var records = db.Tables[2].LoadDataFile(file);
+
+            Assert.Equal(2, records.Count);
+            Assert.Equal(new object[] { "doc", "A1", 3, 1.5 }, records[0]);
+            Assert.Equal(new object[] { "doc", "Б2", 70000, -2.25 }, records[1]);
+        }
+
+        [Fact]
+        public void FieldWithWrongTokenCountIsRejected()
+        {
+            var db = new DB();
+            Assert.Throws<InvalidOperationException>(() => db.Parse("object Database: TMLogDatabase\r\n Name = T\r\n Fields = (\r\n Field 0 'A B' string 2 0)\r\nend\r\n"));
+        }
+
+        private static byte[] Pad(string text, int size)
+        {
+            var bytes = new byte[size];
+            Encoding.GetEncoding(1251).GetBytes(text).CopyTo(bytes, 0);
+            return bytes;
+        }
+
+        private static void Write(Stream s, byte[] bytes)
+        {
+            s.Write(bytes, 0, bytes.Length);
+        }
+    }
+}

@@ -94,8 +94,9 @@ namespace Alnotor.Connectivity.MedusaCloud
 
             }
 
-            ThreadPool.QueueUserWorkItem(x => MonitorThreadProc());
+            // Set before the worker is queued: the worker ends at once when it finds the service not started.
             IsStarted = true;
+            ThreadPool.QueueUserWorkItem(x => MonitorThreadProc());
         }
 
         private void MonitorThreadProc()
@@ -741,6 +742,9 @@ namespace Alnotor.Connectivity.MedusaCloud
             };
 
             _cs.UnRegisterClient(deviceId);
+            lock (_lockObject)
+                settings.DevicePublicKeys.Remove(deviceId);
+            SaveSettings();
 
             DeviceStorage.Unregister(deviceId);
             DeviceStorage.Persist();

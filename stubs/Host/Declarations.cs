@@ -4,7 +4,7 @@ using System;
 
 namespace Alnotor.Connectivity
 {
-    public interface IConnector { }
+    public interface IConnector : IDisposable { }
 
     public interface IConnectivityBase { }
 

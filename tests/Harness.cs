@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using Alnotor.Connectivity.MedusaCloud;
@@ -28,6 +30,10 @@ namespace MedusaCloud.Tests
             Cloud = new CloudServer(Url);
             Cloud.Start();
             Connector = Program.Start(Url, Folder);
+            // The first exchange sends the Medusa configuration to all Medusa devices (none yet).
+            Run("exchange");
+            Wait(() => (string)Settings["RVKMConfVersion"] != null);
+            WaitSent();
         }
 
         public string SettingsFile => Path.Combine(Folder, "Data", "MeduzaCloudSettings.json");
@@ -61,7 +67,46 @@ namespace MedusaCloud.Tests
         {
             var device = Device(id);
             Assert.Equal("True", Run("invoke ЗарегистрироватьУстройство DeviceId=" + id + " SessionKey=1234"));
+            // What registration queues: environment, tables and products (Android), or the
+            // configuration and the products' table files (Medusa).
+            foreach (var name in id.StartsWith("@") ? new[] { "env", "tables", "product" } : new[] { "config", "sprdat0" })
+                Receive(device, id, name);
+            WaitSent();
             return device;
+        }
+
+        /// <summary>Waits for the device's file whose name holds part, decrypts it into a new folder and deletes it in the cloud.</summary>
+        public string Receive(CloudService device, string id, string part)
+        {
+            string name = null;
+            Wait(() => (name = device.GetToDeviceContentList(id).Select(f => f.FileName).FirstOrDefault(n => n.Contains(part))) != null);
+            var folder = SecurityHelperTests.NewFolder();
+            device.GetToDeviceContentFile(id, name, ServerPublicKey, folder);
+            device.DeleteToDeviceContentFile(id, name);
+            return folder;
+        }
+
+        /// <summary>Waits until the host has sent (and so deleted) every file it prepared for devices.</summary>
+        public void WaitSent()
+        {
+            var toDevice = Path.Combine(Folder, "RVKM", "Exchange", "ToDevice");
+            Wait(() => !Directory.Exists(toDevice) || !Directory.EnumerateFiles(toDevice, "*", SearchOption.AllDirectories).Any());
+        }
+
+        public static void Wait(Func<bool> done)
+        {
+            for (var end = DateTime.Now.AddSeconds(30); ; Thread.Sleep(100))
+            {
+                try
+                {
+                    if (done())
+                        return;
+                }
+                catch (Exception)
+                {
+                }
+                Assert.True(DateTime.Now < end, "timed out waiting");
+            }
         }
 
         public void Dispose()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -50,6 +51,31 @@ namespace MedusaCloud.Tests
             Assert.Equal(2, records.Count);
             Assert.Equal(new object[] { "doc", "A1", 3, 1.5 }, records[0]);
             Assert.Equal(new object[] { "doc", "Б2", 70000, -2.25 }, records[1]);
+        }
+
+        [Fact]
+        public void TablesWrittenThroughTheNativeLibraryReadBackValueForValue()
+        {
+            var db = new DB();
+            db.ParseFile(ConfigStruct);
+            var folder = SecurityHelperTests.NewFolder();
+            Write(db.Tables[0], 0, "", folder, new Dictionary<string, object> { ["Code"] = "A1", ["Name"] = "Чай", ["Price"] = 1.5 }, new Dictionary<string, object> { ["Code"] = "B2" });
+            Write(db.Tables[1], 1, "g1", folder, new Dictionary<string, object> { ["DocId"] = "g1", ["Number"] = "N-7", ["LineCount"] = 1 });
+            Write(db.Tables[2], 2, "g1", folder, new Dictionary<string, object> { ["DocId"] = "g1", ["Code"] = "A1", ["Qty"] = -3, ["Price"] = 2.25, ["Unknown"] = "x" });
+
+            Assert.Equal(new[] { "dochead1_g1.db", "docline2_g1.db", "docline2_g1.db.cnt", "sprdat0.db" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { new object[] { "A1", "Чай", 1.5 }, new object[] { "B2", "", 0.0 } }, db.Tables[0].LoadDataFile(Path.Combine(folder, "sprdat0.db")).Select(r => r.ToArray()));
+            Assert.Equal(new object[] { "g1", "N-7", 1 }, db.Tables[1].LoadDataFile(Path.Combine(folder, "dochead1_g1.db")).Single());
+            Assert.Equal(new object[] { "g1", "A1", -3, 2.25 }, db.Tables[2].LoadDataFile(Path.Combine(folder, "docline2_g1.db")).Single());
+            Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "docline2_g1.db.cnt")));
+        }
+
+        private static void Write(DBTable table, int index, string guid, string folder, params Dictionary<string, object>[] records)
+        {
+            table.BeginAdd();
+            foreach (var record in records)
+                table.AddRecord(record);
+            table.EndAdd(index, guid, folder);
         }
 
         [Fact]

@@ -32,18 +32,18 @@ namespace Stubs.Cloud
             public int Status = 200; public string Type; public byte[] Body = new byte[0];
         }
 
-        readonly HttpListener _listener = new HttpListener();
+        readonly string _url;
+        HttpListener _listener;
         readonly string _basePath;
         readonly object _sync = new object();
         readonly Dictionary<string, Account> _byToken = new Dictionary<string, Account>();
         readonly Dictionary<string, Account> _byServer = new Dictionary<string, Account>();
-        Thread _loop;
         volatile bool _running;
 
         public CloudServer(string url)
         {
             if (!url.EndsWith("/")) url += "/";
-            _listener.Prefixes.Add(url);
+            _url = url;
             _basePath = new Uri(url.Replace("://+", "://localhost").Replace("://*", "://localhost")).AbsolutePath;
         }
 
@@ -63,10 +63,11 @@ namespace Stubs.Cloud
         public void Start()
         {
             if (_running) return;
+            _listener = new HttpListener(); // a new one each start: Stop closes it, the accounts stay
+            _listener.Prefixes.Add(_url);
             _listener.Start();
             _running = true;
-            _loop = new Thread(Loop) { IsBackground = true, Name = "CloudServer" };
-            _loop.Start();
+            _listener.BeginGetContext(OnContext, _listener);
         }
 
         public void Stop()
@@ -74,20 +75,21 @@ namespace Stubs.Cloud
             if (!_running) return;
             _running = false;
             try { _listener.Close(); } catch (ObjectDisposedException) { }
-            _loop.Join(5000);
         }
 
         public void Dispose() => Stop();
 
-        void Loop()
+        void OnContext(IAsyncResult ar)
         {
-            while (_running)
+            var listener = (HttpListener)ar.AsyncState;
+            HttpListenerContext ctx;
+            try
             {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch (Exception) { if (_running) continue; break; }
-                new Thread(() => Handle(ctx)) { IsBackground = true }.Start(); // not the pool: in-process callers may starve it
+                ctx = listener.EndGetContext(ar);
+                listener.BeginGetContext(OnContext, listener);
             }
+            catch (Exception) { return; } // closed
+            new Thread(() => Handle(ctx)) { IsBackground = true }.Start(); // not the pool: in-process callers may starve it
         }
 
         void Handle(HttpListenerContext ctx)

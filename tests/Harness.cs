@@ -41,7 +41,14 @@ namespace MedusaCloud.Tests
         public string ServerPublicKey => (string)Settings["PublicKey"];
 
         /// <summary>The server's own calls, with its saved tokens and key.</summary>
-        public CloudService Server => new CloudService { Url = Url, Token = (string)Settings["Token"], ServerToken = (string)Settings["ServerToken"], PrivateKey = (string)Settings["PrivateKey"] };
+        public CloudService Server
+        {
+            get
+            {
+                var settings = Settings;
+                return new CloudService { Url = Url, Token = (string)settings["Token"], ServerToken = (string)settings["ServerToken"], PrivateKey = (string)settings["PrivateKey"] };
+            }
+        }
 
         public string Run(string line)
         {

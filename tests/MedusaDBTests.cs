@@ -70,7 +70,7 @@ namespace MedusaCloud.Tests
             Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "docline2_g1.db.cnt")));
         }
 
-        private static void Write(DBTable table, int index, string guid, string folder, params Dictionary<string, object>[] records)
+        public static void Write(DBTable table, int index, string guid, string folder, params Dictionary<string, object>[] records)
         {
             table.BeginAdd();
             foreach (var record in records)

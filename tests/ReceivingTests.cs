@@ -31,12 +31,8 @@ namespace MedusaCloud.Tests
             }
             var db = new DB();
             db.ParseFile(MedusaDBTests.ConfigStruct);
-            foreach (var (index, record) in new[] { (1, new Dictionary<string, object> { ["DocId"] = docId, ["Number"] = "M-1", ["LineCount"] = 1 }), (2, new Dictionary<string, object> { ["DocId"] = docId, ["Code"] = "A1", ["Qty"] = 4, ["Price"] = 2.5 }) })
-            {
-                db.Tables[index].BeginAdd();
-                db.Tables[index].AddRecord(record);
-                db.Tables[index].EndAdd(index, docId, folder);
-            }
+            MedusaDBTests.Write(db.Tables[1], 1, docId, folder, new Dictionary<string, object> { ["DocId"] = docId, ["Number"] = "M-1", ["LineCount"] = 1 });
+            MedusaDBTests.Write(db.Tables[2], 2, docId, folder, new Dictionary<string, object> { ["DocId"] = docId, ["Code"] = "A1", ["Qty"] = 4, ["Price"] = 2.5 });
             return folder;
         }
 

@@ -5,14 +5,8 @@ using System.Collections.Generic;
 
 namespace Alnotor.Connectivity
 {
-    public class InvokeArgs : Dictionary<string, object>
+    public class InvokeArgs : Warehouse.Values
     {
-        public new object this[string name]
-        {
-            get { return TryGetValue(name, out var value) ? value : null; }
-            set { base[name] = value; }
-        }
-
         public string GetString(string name)
         {
             return TryGetValue(name, out var value) ? Convert.ToString(value) : null;

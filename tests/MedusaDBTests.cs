@@ -68,6 +68,12 @@ namespace MedusaCloud.Tests
             Assert.Equal(new object[] { "g1", "N-7", 1 }, db.Tables[1].LoadDataFile(Path.Combine(folder, "dochead1_g1.db")).Single());
             Assert.Equal(new object[] { "g1", "A1", -3, 2.25 }, db.Tables[2].LoadDataFile(Path.Combine(folder, "docline2_g1.db")).Single());
             Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "docline2_g1.db.cnt")));
+
+            // A short signed field reads back negative, a short unsigned one does not.
+            var shortFields = new DB();
+            shortFields.Parse("object Database: TMLogDatabase\r\n Name = T\r\n Fields = (\r\n Field 0 'I' int 2 0\r\n Field 1 'U' uint 2 0)\r\nend\r\n");
+            Write(shortFields.Tables[0], 3, "", folder, new Dictionary<string, object> { ["I"] = -1, ["U"] = 65535 });
+            Assert.Equal(new object[] { -1, 65535 }, shortFields.Tables[0].LoadDataFile(Path.Combine(folder, "sprdat3.db")).Single());
         }
 
         public static void Write(DBTable table, int index, string guid, string folder, params Dictionary<string, object>[] records)

@@ -156,11 +156,14 @@ namespace Alnotor.MedusaDB
                         int res = 0;
                         for (int i = 0; i < FieldLen; i++)
                         {
-                            // Bytes are assembled little-endian without sign extension. For
-                            // example, 34 12 gives 0x1234 = 4660, and a 2-byte FF FF gives 65535,
-                            // not -1.
+                            // Bytes are assembled little-endian. For example, 34 12 gives
+                            // 0x1234 = 4660.
                             res = res | (bytes[i] << (i * 8));
                         }
+                        // A signed field shorter than 4 bytes is sign-extended, so a 2-byte FF FF
+                        // gives -1 for int and 65535 for uint.
+                        if (FieldType == MedusaDBInterop.DB_FIELDTYPE_INT && FieldLen < 4)
+                            res = (res << (32 - FieldLen * 8)) >> (32 - FieldLen * 8);
                         return res;
                     }
                 case MedusaDBInterop.DB_FIELDTYPE_FLOAT:

@@ -39,7 +39,7 @@ namespace Alnotor.MedusaDB
         public const int DB_FIELDSTATE_DOC_LINE_ID = 8;
         #endregion
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr LoadLibrary(string dllToLoad);
 
         /// <summary>

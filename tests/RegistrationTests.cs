@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Alnotor.Connectivity.MedusaCloud;
 using Alnotor.Connectivity.MedusaCloud.Security;
 using Alnotor.Warehouse;
@@ -24,7 +25,22 @@ namespace MedusaCloud.Tests
                 File.Delete(h.SettingsFile);
                 h.Connector.Deinitialize();
                 Assert.Equal((string)first["Token"], (string)h.Settings["Token"]);
+
+                // One thread reloads the settings while another saves them.
+                var service = new SettingsService { ConnectionUrl = h.Url };
+                service.Load();
+                var load = new Thread(() => { for (int i = 0; i < 10000; i++) service.Load(); }) { IsBackground = true };
+                var save = new Thread(() => { for (int i = 0; i < 10000; i++) service.Save(); }) { IsBackground = true };
+                load.Start();
+                save.Start();
+                Assert.True(load.Join(20000) && save.Join(20000), "loading and saving the settings deadlocked");
             }
+        }
+
+        class SettingsService : CloudExchangeService
+        {
+            public void Load() => LoadSettings();
+            public void Save() => SaveSettings();
         }
 
         [Fact]

@@ -41,8 +41,13 @@ namespace MedusaCloud.Tests
                 var xml = Path.Combine(h.Receive(android, "@android1", OrderId), "Заказ_" + OrderId + ".xml");
                 Assert.Equal("A-1", ((Document)DataStorage.Serializer.Deserialize(File.ReadAllText(xml))).Fields["Number"]);
 
+                // Reference tables the operation also filled stay out of the document's files.
+                var operation = Alnotor.Warehouse.Environment.Operations.FindByName(Program.DocumentAddedOperation);
+                var body = operation.Body;
+                operation.Body = session => { session["ML_Goods"] = new RowCollection { new Row() }; return body(session); };
                 h.Run("document " + OrderFor("<Field Name=\"ИдУстройства\">TSD1</Field>"));
                 var folder = h.Receive(medusa, "TSD1", OrderId);
+                Assert.Empty(Directory.GetFiles(folder, "sprdat*"));
                 Assert.Equal(new object[] { OrderId, "A-1", 2 }, Rows(folder, 1, "dochead1_" + OrderId + ".db").Single());
                 Assert.Equal(new[] { new object[] { OrderId, "A1", 3, 1.5 }, new object[] { OrderId, "B2", 1, 10.0 } }, Rows(folder, 2, "docline2_" + OrderId + ".db"));
                 Assert.Equal("2", File.ReadAllText(Path.Combine(folder, "docline2_" + OrderId + ".db.cnt")));

@@ -358,7 +358,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             //валидация
             if (!string.IsNullOrEmpty(deviceId))
             {
-                if (deviceId.Contains(@"/") || deviceId.Contains(@"\"))
+                if (deviceId.Contains(@"/") || deviceId.Contains(@"\") || deviceId == "..")
                 {
                     throw new Exception(LR.GetLog("deviceID имеет неверный формат:") + deviceId);
                 }
@@ -640,6 +640,8 @@ namespace Alnotor.Connectivity.MedusaCloud
         {
             if (_settings != null)
             {
+                // _lockObject before _toSend, the order LoadSettings takes them in.
+                lock (_lockObject)
                 lock (_toSend)
                 {
 

@@ -252,7 +252,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                     var fn = Path.Combine(folder, fileName);
                     // fileName comes from the server. This rejects names such as "..\x" that would
                     // resolve outside folder before anything is created.
-                    EnsureInsideFolder(folder, fn);
+                    EnsureInsideFolder(folder, fileName);
                     Log.Write("CloudService.GetToDeviceContentFile save file to : " + fn, Log.LogType.Debug);
                     using (Stream f = File.Create(fn))
                     {

@@ -131,7 +131,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                         doc.DocHeader.Table = table;
                     }
                 }
-                else
+                else if (table.IsDocLine)
                 {
                     var rows = session.GetVariableValue(GetSessionTableName(table.TableName)) as RowCollection;
                     if (rows != null)

@@ -54,6 +54,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             {
                 if (_lockers.ContainsKey(fileName) && _lockers[fileName].Count == 0)
                 {
+                    _lockers[fileName].semaphoreSlim.Dispose();
                     _lockers.Remove(fileName);
                 }
             }
@@ -66,7 +67,7 @@ namespace Alnotor.Connectivity.MedusaCloud
         private class FileLocker: IFileLocker
         {
             private readonly FileLockHolder _holder;
-            private readonly Semaphore semaphoreSlim = new Semaphore(1, 1);
+            internal readonly Semaphore semaphoreSlim = new Semaphore(1, 1);
             
             private volatile int _count;
             public string FileName { get; }
@@ -80,7 +81,7 @@ namespace Alnotor.Connectivity.MedusaCloud
 
             public void Inc()
             {
-                _count++;
+                Interlocked.Increment(ref _count);
             }
 
             public void Lock()
@@ -94,7 +95,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             /// </summary>
             public void Dispose()
             {
-                _count--;
+                Interlocked.Decrement(ref _count);
                 semaphoreSlim.Release();
                 _holder.Unlock(FileName);
             }

@@ -50,9 +50,9 @@ namespace Alnotor.Connectivity.MedusaCloud
 
         /// <summary>Получение списка устройств от веб сервиса</summary>
         /// <param name="url">Адрес веб-сервиса</param>
-        /// <param name="ses1">Cookie этого подключения</param>
+        /// <param name="sessionKey">Cookie этого подключения</param>
         /// <returns>Текст ошибки (null - нет ошибки)</returns>
-        public abstract string DeviceList(string url, string ses1);
+        public abstract string DeviceList(string url, string sessionKey);
 
         /// <summary>Получение данных устройства для регистрации устройства на сайте администрирования</summary>
         /// <param name="url">Адрес веб-сервиса</param>
@@ -82,10 +82,10 @@ namespace Alnotor.Connectivity.MedusaCloud
 
         /// <summary>Регистрация устройства</summary>
         /// <param name="url">Адрес веб-сервиса</param>
-        /// <param name="dev1">Устройство</param>
-        /// <param name="ses2">Cookie</param>
+        /// <param name="deviceId">Устройство</param>
+        /// <param name="sessionKey">Cookie</param>
         /// <returns>True - Ошибки не возникло</returns>
-        public abstract bool RegDevice(string url, string dev1, string ses2);
+        public abstract bool RegDevice(string url, string deviceId, string sessionKey);
 
         /// <summary>Запускка сервиса</summary>
         public abstract void Start();
@@ -95,9 +95,9 @@ namespace Alnotor.Connectivity.MedusaCloud
 
         /// <summary>Удаление регистрации устройства</summary>
         /// <param name="url">Адрес веб-сервиса</param>
-        /// <param name="dev2">Устройство</param>
+        /// <param name="deviceId">Устройство</param>
         /// <returns>True - Ошибки не возникло</returns>
-        public abstract bool UnRegDevice(string url, string dev2);
+        public abstract bool UnRegDevice(string url, string deviceId);
 
         /// <summary>Отправка документа в опрашивающие подключения</summary>
         /// <param name="session">Сессия для которой выполняется синхронизация</param>

@@ -123,7 +123,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                 {
 
                     if (NeedImportFolder())
-                        ProssImportFilesFromFolder();
+                        ProcessImportFilesFromFolder();
 
                     else
                     {
@@ -134,15 +134,15 @@ namespace Alnotor.Connectivity.MedusaCloud
                                 Log.Write(string.Format(LR.GetLog("Облачный сервер MeduzaCloud недоступен! Адрес:{0} Token:{1}"), _service.Url, _service.Token));
                                 continue;
                             }
-                            ProssImportFilesFromCloud();
+                            ProcessImportFilesFromCloud();
 
                             try
                             {
                                 SendFilesToCloud();
                             }
-                            catch (Exception ex10)
+                            catch (Exception ex)
                             {
-                                Log.Write(ex10);
+                                Log.Write(ex);
                             }
                             ValidateMeduzaConfigVersion();//обновим конфигурацию при изменениии
                         }
@@ -150,9 +150,9 @@ namespace Alnotor.Connectivity.MedusaCloud
                     }
 
                 }
-                catch (Exception ex10)
+                catch (Exception ex)
                 {
-                    Log.Write(ex10);
+                    Log.Write(ex);
                 }
             }
             _stoppedEvent.Set();
@@ -175,21 +175,21 @@ namespace Alnotor.Connectivity.MedusaCloud
                     }
                 }
             }
-            catch (Exception ex10)
+            catch (Exception ex)
             {
-                Log.Write(ex10);
+                Log.Write(ex);
             }
 
         }
 
         private bool NeedImportFolder()
         {
-            string foldeFromDevice = GetImportFolder();
-            if (!Directory.Exists(foldeFromDevice)) return false;
+            string folderFromDevice = GetImportFolder();
+            if (!Directory.Exists(folderFromDevice)) return false;
 
             try
             {
-                return Directory.GetDirectories(foldeFromDevice).Count() > 0;
+                return Directory.GetDirectories(folderFromDevice).Count() > 0;
             }
             catch (Exception ex)
             {
@@ -209,12 +209,12 @@ namespace Alnotor.Connectivity.MedusaCloud
         /// </summary>
         private string GetBackupFolder(string deviceId)
         {
-            var toDeviceFolder = Path.Combine(Warehouse.Main.AppInstance.Folders.BackupPath, "MDLP");
-            toDeviceFolder = Path.Combine(toDeviceFolder, DateTime.Now.ToString("yyyyMMddHH_mmssff"));
-            toDeviceFolder = Path.Combine(toDeviceFolder, FormatDeviceId(deviceId));
-            if (!Directory.Exists(toDeviceFolder))
-                Directory.CreateDirectory(toDeviceFolder);
-            return toDeviceFolder;
+            var backupFolder = Path.Combine(Warehouse.Main.AppInstance.Folders.BackupPath, "MDLP");
+            backupFolder = Path.Combine(backupFolder, DateTime.Now.ToString("yyyyMMddHH_mmssff"));
+            backupFolder = Path.Combine(backupFolder, FormatDeviceId(deviceId));
+            if (!Directory.Exists(backupFolder))
+                Directory.CreateDirectory(backupFolder);
+            return backupFolder;
         }
 
         private string FormatDeviceId(string deviceId, bool invert = false)
@@ -232,7 +232,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             return deviceId;
         }
 
-        private void ProssImportFilesFromFolder()
+        private void ProcessImportFilesFromFolder()
         {
 
             var fromDeviceFolder = GetImportFolder();
@@ -244,7 +244,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             }
         }
 
-        private void ProssImportFilesFromCloud()
+        private void ProcessImportFilesFromCloud()
         {
             try
             {
@@ -261,7 +261,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                     try
                     {
                         var fileList = _service.GetFromDeviceContentList(device.DeviceId);
-                        var toDeviceFolder = GetDeviceFolder(InputFolderName, device.DeviceId, Direction.FromDevice);
+                        var fromDeviceFolder = GetDeviceFolder(InputFolderName, device.DeviceId, Direction.FromDevice);
                         var backupFolder = GetBackupFolder(device.DeviceId);
                         var enumerableFileList = new List<string>();
                         foreach (var file in fileList)
@@ -272,12 +272,12 @@ namespace Alnotor.Connectivity.MedusaCloud
                                 var fileName = DownloadFile(device.DeviceId, backupFolder, file);
                                 enumerableFileList.Add(fileName);
                             }
-                            catch (Exception ex1)
+                            catch (Exception ex)
                             {
-                                Log.Write(string.Format(LR.GetLog("Ошибка обработки файла {1}  для устройства {0}."), device.DeviceId, file.FileName), ex1);
+                                Log.Write(string.Format(LR.GetLog("Ошибка обработки файла {1}  для устройства {0}."), device.DeviceId, file.FileName), ex);
                             }
                         }
-                        ProcessImportedFiles(device.DeviceId, enumerableFileList, toDeviceFolder);
+                        ProcessImportedFiles(device.DeviceId, enumerableFileList, fromDeviceFolder);
                     }
                     catch (Exception ex)
                     {
@@ -861,14 +861,14 @@ namespace Alnotor.Connectivity.MedusaCloud
         {
             var returnString = "";
             MeduzaSettings settings = GetSettings(url);
-            bool isNewSetiings = false;
+            bool isNewSettings = false;
             if (settings == null)
             {
                 if (string.IsNullOrEmpty(url))
                     return null;
 
                 settings = new MeduzaSettings() { ServerUrl = url };
-                isNewSetiings = true;
+                isNewSettings = true;
             }
             bool needSave = false;
 
@@ -890,7 +890,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                 _cs.PrivateKey = settings.PrivateKey;
                 needSave = true;
                 //по пробелу - перенесем в настройки данные
-                if (isNewSetiings && _settings != null)
+                if (isNewSettings && _settings != null)
                 {
                     foreach (var existSettings in _settings.Values)
                     {
@@ -1022,10 +1022,10 @@ namespace Alnotor.Connectivity.MedusaCloud
         {
             foreach (var file in Directory.GetFiles(folder, @"*.db"))
             {
-                string ext = Path.GetFileNameWithoutExtension(file);
-                if (ext.StartsWith(@"dochead"))
-                    ext = ext.Replace(@"dochead", @"doc");
-                File.Copy(MedusaConfigurationStructFile, Path.Combine(folder, ext + ".dbstruct"), true);
+                string name = Path.GetFileNameWithoutExtension(file);
+                if (name.StartsWith(@"dochead"))
+                    name = name.Replace(@"dochead", @"doc");
+                File.Copy(MedusaConfigurationStructFile, Path.Combine(folder, name + ".dbstruct"), true);
             }
         }
 

@@ -373,9 +373,9 @@ namespace Alnotor.Connectivity.MedusaCloud
             Log.Write("CloudService.Invoke: " + uri, Log.LogType.Debug);
             if (!string.IsNullOrEmpty(Token))
             {
-                string servToke = Token + (isAdmin && !string.IsNullOrEmpty(ServerToken) ? "@" + ServerToken : "");
+                string tokenHeader = Token + (isAdmin && !string.IsNullOrEmpty(ServerToken) ? "@" + ServerToken : "");
                 Log.Write("CloudService.Invoke Token: ***", Log.LogType.Debug);
-                request.Headers.Add("Token", servToke);
+                request.Headers.Add("Token", tokenHeader);
             }
 
             request.ContentType = contentType;

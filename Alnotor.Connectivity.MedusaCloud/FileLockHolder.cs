@@ -10,14 +10,14 @@ namespace Alnotor.Connectivity.MedusaCloud
     public class FileLockHolder:IFileLockHolder
     {
         private readonly Dictionary<string, FileLocker> _lockers = new Dictionary<string, FileLocker>();
-        private readonly Semaphore semaphoreSlim = new Semaphore(1, 1);
+        private readonly Semaphore _semaphore = new Semaphore(1, 1);
 
         public IFileLocker LockFile(string file)
         {
             // This semaphore guards only the dictionary and the counts. It is released before
             // waiting on the file lock, so a long hold on one file does not stall lookups for
             // others.
-            semaphoreSlim.WaitOne();
+            _semaphore.WaitOne();
 
             FileLocker locker;
             try
@@ -37,7 +37,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             }
             finally
             {
-                semaphoreSlim.Release();
+                _semaphore.Release();
             }
             
 
@@ -49,25 +49,25 @@ namespace Alnotor.Connectivity.MedusaCloud
 
         private void Unlock(string fileName)
         {
-            semaphoreSlim.WaitOne();
+            _semaphore.WaitOne();
             try
             {
                 if (_lockers.ContainsKey(fileName) && _lockers[fileName].Count == 0)
                 {
-                    _lockers[fileName].semaphoreSlim.Dispose();
+                    _lockers[fileName]._semaphore.Dispose();
                     _lockers.Remove(fileName);
                 }
             }
             finally
             {
-                semaphoreSlim.Release();
+                _semaphore.Release();
             }
         }
 
         private class FileLocker: IFileLocker
         {
             private readonly FileLockHolder _holder;
-            internal readonly Semaphore semaphoreSlim = new Semaphore(1, 1);
+            internal readonly Semaphore _semaphore = new Semaphore(1, 1);
             
             private volatile int _count;
             public string FileName { get; }
@@ -86,7 +86,7 @@ namespace Alnotor.Connectivity.MedusaCloud
 
             public void Lock()
             {
-                semaphoreSlim.WaitOne();
+                _semaphore.WaitOne();
             }
 
             /// <summary>
@@ -96,7 +96,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             public void Dispose()
             {
                 Interlocked.Decrement(ref _count);
-                semaphoreSlim.Release();
+                _semaphore.Release();
                 _holder.Unlock(FileName);
             }
         }

@@ -148,17 +148,17 @@ namespace Alnotor.Connectivity.MedusaCloud
             return "";
         }
 
-        public override string DeviceList(string url, string ses1)
+        public override string DeviceList(string url, string sessionKey)
         {
             return "";
         }
 
-        public override bool RegDevice(string url, string dev1, string ses2)
+        public override bool RegDevice(string url, string deviceId, string sessionKey)
         {
             return true;
         }
 
-        public override bool UnRegDevice(string url, string dev2)
+        public override bool UnRegDevice(string url, string deviceId)
         {
             return true;
         }

@@ -19,9 +19,9 @@ namespace Alnotor.Connectivity.MedusaCloud
         void Start();
         void Stop();
         string CheckConnection(string url);
-        string DeviceList(string url, string ses1);
-        bool RegDevice(string url, string dev1, string ses2);
-        bool UnRegDevice(string url, string dev2);
+        string DeviceList(string url, string sessionKey);
+        bool RegDevice(string url, string deviceId, string sessionKey);
+        bool UnRegDevice(string url, string deviceId);
         string GetRegisterData(string url, string dataId);
         bool SetRegisterData(string url, string dataId, string regData);
         bool ClearRegisterData(string url, string dataId);

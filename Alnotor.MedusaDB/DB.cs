@@ -10,7 +10,7 @@ namespace Alnotor.MedusaDB
     /// </summary>
     public class DB
     {
-        private const string OBJE_END_SUFFIX_STR = "end\r\n";
+        private const string OBJECT_END_SUFFIX_STR = "end\r\n";
 
         private List<DBTable> _tables = new List<DBTable>();
 
@@ -48,7 +48,7 @@ namespace Alnotor.MedusaDB
                 int tableBeginIndex = cfgContent.IndexOf("object Database: TMLogDatabase\r\n", curPos);
                 if (tableBeginIndex < 0) break; //таблиц больше нет
                 //Ищем конец таблицы
-                int tableEndIndex = cfgContent.IndexOf(OBJE_END_SUFFIX_STR, tableBeginIndex);
+                int tableEndIndex = cfgContent.IndexOf(OBJECT_END_SUFFIX_STR, tableBeginIndex);
                 // If a table header has no "end\r\n" after it, parsing stops, and that table and
                 // the rest of the text are ignored.
                 if (tableEndIndex < 0) break; //Больше нет
@@ -59,7 +59,7 @@ namespace Alnotor.MedusaDB
                 table.ParseDBTable(dbtablestring);
                 _tables.Add(table);
                 // Resume after the terminator so the next search cannot find this table again.
-                curPos = (tableEndIndex + OBJE_END_SUFFIX_STR.Length);
+                curPos = (tableEndIndex + OBJECT_END_SUFFIX_STR.Length);
             }
         }
     }

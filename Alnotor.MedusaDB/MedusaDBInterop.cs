@@ -133,10 +133,10 @@ namespace Alnotor.MedusaDB
                     {
                         doubleVal = Convert.ToDouble(data);
                     }
-                    byte[] dobleBytes = BitConverter.GetBytes(doubleVal);
-                    for (int i = 0; i < dobleBytes.Length; i++)
+                    byte[] doubleBytes = BitConverter.GetBytes(doubleVal);
+                    for (int i = 0; i < doubleBytes.Length; i++)
                     {
-                        result.Add(dobleBytes[i]);
+                        result.Add(doubleBytes[i]);
                     }
                     break;
             }

@@ -170,7 +170,7 @@ namespace Alnotor.Connectivity.MedusaCloud
             get
             {
 
-                // This uses the same lazy setup as MedusaCloudConfigurationCompiledFile, so the
+                // This uses the same lazy setup as MedusaConfigurationCompiledFile, so the
                 // .cbf and .dbstruct paths always share one base name and one folder.
                 if (string.IsNullOrEmpty(_medusaConfigurationStructFile))
                 {

@@ -366,7 +366,7 @@ namespace Alnotor.Connectivity.MedusaCloud
 
             var folderKey = deviceId;
             if (folderKey != null && folderKey.StartsWith(ANDROID_PREFIX))
-                folderKey = folderKey.Replace(ANDROID_PREFIX, "@");
+                folderKey = folderKey.Replace(ANDROID_PREFIX, ANDROID_ORIGINAL_PREFIX);
 
             if (string.IsNullOrEmpty(folderKey))
                 return Path.Combine(folder, @"ALL");
@@ -859,7 +859,6 @@ namespace Alnotor.Connectivity.MedusaCloud
         /// </summary>
         public override string CheckConnection(string url)
         {
-            var returnString = "";
             MeduzaSettings settings = GetSettings(url);
             bool isNewSettings = false;
             if (settings == null)
@@ -942,8 +941,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                     throw new Exception(LR.GetLog("Ошибка подключения к облачному серверу MeduzaCloud"));
                 }
             }
-            returnString = settings.Token + '@' + settings.PublicKey;
-            return returnString;
+            return settings.Token + '@' + settings.PublicKey;
         }
 
         /// <summary>
@@ -956,8 +954,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                 if (deviceId.StartsWith(ANDROID_ORIGINAL_PREFIX))
                 {
                     var toDeviceFolder = GetDeviceFolder(OutputFolder, deviceId, Direction.ToDevice);
-                    Guid newGuid = Guid.NewGuid();
-                    var contentId = newGuid.ToString();
+                    var contentId = Guid.NewGuid().ToString();
                     toDeviceFolder = Path.Combine(toDeviceFolder, contentId);
                     using (var dirLock = GetFolderLock(toDeviceFolder))
                     {
@@ -997,8 +994,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                         DB db = new DB();
                         db.ParseFile(MedusaConfigurationStructFile);
                         var toDeviceFolder = GetDeviceFolder(OutputFolder, deviceId, Direction.ToDevice);
-                        Guid newGuid = Guid.NewGuid();
-                        var contentId = newGuid.ToString();
+                        var contentId = Guid.NewGuid().ToString();
                         toDeviceFolder = Path.Combine(toDeviceFolder, contentId);
                         using (var dirLock = GetFolderLock(toDeviceFolder))
                         {
@@ -1038,8 +1034,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                 {
                     var deviceId = string.IsNullOrEmpty(devId) ? "ALL_ANDROID" : devId;
                     var toDeviceFolder = GetDeviceFolder(OutputFolder, deviceId, Direction.ToDevice);
-                    string sfileName = @"Environment";
-                    toDeviceFolder = Path.Combine(toDeviceFolder, sfileName);
+                    toDeviceFolder = Path.Combine(toDeviceFolder, @"Environment");
                     using (var dirLock = GetFolderLock(toDeviceFolder))
                     {
                         if (!Directory.Exists(toDeviceFolder))
@@ -1085,8 +1080,7 @@ namespace Alnotor.Connectivity.MedusaCloud
         {
             var deviceId = string.IsNullOrEmpty(devId) ? "ALL_RVKM" : devId;
             var toDeviceFolder = GetDeviceFolder(OutputFolder, deviceId, Direction.ToDevice);
-            string sfileName = @"Environment";
-            toDeviceFolder = Path.Combine(toDeviceFolder, sfileName);
+            toDeviceFolder = Path.Combine(toDeviceFolder, @"Environment");
             using (var dirLock = GetFolderLock(toDeviceFolder))
             {
                 if (!Directory.Exists(toDeviceFolder))
@@ -1160,8 +1154,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                     try
                     {
                         var toDeviceFolder = GetDeviceFolder(OutputFolder, devId, Direction.ToDevice);
-                        string sfileName = @"Products";
-                        toDeviceFolder = Path.Combine(toDeviceFolder, sfileName);
+                        toDeviceFolder = Path.Combine(toDeviceFolder, @"Products");
                         using (var dirLock = GetFolderLock(toDeviceFolder))
                         {
                             if (!Directory.Exists(toDeviceFolder))
@@ -1186,8 +1179,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                         DB db = new DB();
                         db.ParseFile(MedusaConfigurationStructFile);
                         var toDeviceFolder = GetDeviceFolder(OutputFolder, devId, Direction.ToDevice);
-                        string sfileName = @"Products";
-                        toDeviceFolder = Path.Combine(toDeviceFolder, sfileName);
+                        toDeviceFolder = Path.Combine(toDeviceFolder, @"Products");
                         using (var dirLock = GetFolderLock(toDeviceFolder))
                         {
                             if (!Directory.Exists(toDeviceFolder))
@@ -1309,8 +1301,7 @@ namespace Alnotor.Connectivity.MedusaCloud
                 try
                 {
                     var toDeviceFolder = GetDeviceFolder(OutputFolder, deviceId, Direction.ToDevice);
-                    string sfileName = @"Tables";
-                    toDeviceFolder = Path.Combine(toDeviceFolder, sfileName);
+                    toDeviceFolder = Path.Combine(toDeviceFolder, @"Tables");
                     using (var dirLock = GetFolderLock(toDeviceFolder))
                     {
                         if (!Directory.Exists(toDeviceFolder))

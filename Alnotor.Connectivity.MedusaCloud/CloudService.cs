@@ -159,9 +159,8 @@ namespace Alnotor.Connectivity.MedusaCloud
 
                     Log.Write("CloudService.SendPublicKey Encrypt random_data", Log.LogType.Debug);
                     zipStream.PutNextEntry(new ZipEntry("random_data.enc"));
-                    var sk = key.SessionKey;
                     var shared = SecurityHelper.ECCAgreementFromText(serverPub, PrivateKey);
-                    content = SecurityHelper.EncryptBytes(Encoding.UTF8.GetBytes(sk), shared);
+                    content = SecurityHelper.EncryptBytes(Encoding.UTF8.GetBytes(key.SessionKey), shared);
                     zipStream.Write(content, 0, content.Length);
                     zipStream.CloseEntry();
 

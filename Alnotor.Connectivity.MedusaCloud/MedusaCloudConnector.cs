@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Text;
 using Alnotor.Connectivity;
 using Alnotor.Licensing;
 using Alnotor.Warehouse;
@@ -132,9 +131,8 @@ namespace Alnotor.Connectivity.MedusaCloud
         public void Initialize()
         {
             Initialized = true;
-            var sb = new StringBuilder();
             StartEventProcessor();
-            Log.Write("MedusaCloudConnector Initialized." + sb.ToString(), Log.LogType.Info);
+            Log.Write("MedusaCloudConnector Initialized.", Log.LogType.Info);
         }
 
         public void Deinitialize()

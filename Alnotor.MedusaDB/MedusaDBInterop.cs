@@ -85,8 +85,8 @@ namespace Alnotor.MedusaDB
         /// Сериализует поле поля таблицы для вставки
         /// </summary>
         /// <typeparam name="T">Тип данных вставляемого поля</typeparam>
-        /// <param name="fieldType">Тип поля (MedusaInterop.DB_FIELDTYPE_)</param>
-        /// <param name="fieldFlags">Флаги поля (MedusaInterop.DB_FIELDSTATE_)</param>
+        /// <param name="fieldType">Тип поля (MedusaDBInterop.DB_FIELDTYPE_)</param>
+        /// <param name="fieldFlags">Флаги поля (MedusaDBInterop.DB_FIELDSTATE_)</param>
         /// <param name="fieldLen">Размер поля текстового или числового в байтах</param>
         /// <param name="data">Данные для сериализации</param>
         /// <returns>Массив байтов</returns>
